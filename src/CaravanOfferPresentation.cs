@@ -6,6 +6,7 @@
  * passed to RestoreAfterReopen when the screen is held in the overlay manager's backup slot.
  */
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
@@ -149,4 +150,29 @@ internal static partial class CaravanOfferPresentation
             RestoreAfterReopen(overlays, screen, card.Item));
     }
 
+    /// <summary>
+    /// Waits a frame at a time while the screen is held in the backup slot. Once that screen is
+    /// the open overlay again, gamepad focus goes back to the button of its registered card for
+    /// the item, if that card can still be granted. Ends doing nothing when the screen is gone,
+    /// was initialised again, or another overlay took its place.
+    /// </summary>
+    private static IEnumerator RestoreAfterReopen(OverlayManager overlays,
+        UIOverlayMerchant screen, string item)
+    {
+        while (overlays && screen && BackupOverlay(overlays) == screen)
+            yield return null;
+        // Init drops the remembered focus, so a screen set up again restores nothing.
+        if (!overlays || !screen || CurrentOverlay(overlays) != screen ||
+            !LastFocus.TryGetValue(screen, out _))
+            yield break;
+        foreach (UICardItem card in screen.GetComponentsInChildren<UICardItem>())
+        {
+            if (!Cards.TryGetValue(card, out Card entry) || entry.Item != item ||
+                !CaravanPatches.CanGrant(card, out _))
+                continue;
+            GamepadManager.Instance.SetGameObjectToSelect(
+                card.GetCardButton().gameObject, true);
+            yield break;
+        }
+    }
 }

@@ -128,7 +128,7 @@ namespace DailyCaravan
             }
             catch
             {
-                patches.UnpatchSelf();
+                patches.UnpatchAll(patches.Id);
                 throw;
             }
         }
@@ -139,7 +139,7 @@ namespace DailyCaravan
             // the destroyed plugin.
             DaytimeManager.OnMorningStart -= Morning;
             OverlayManager.OnOverlayMinimize -= CaravanOfferPresentation.OnMinimize;
-            patches?.UnpatchSelf();
+            patches?.UnpatchAll(patches.Id);
             Instance = null;
         }
 
