@@ -1,8 +1,9 @@
 // Example host: does the mod loader's and the game's part. It sets the config folder (first
-// argument, else a folder beside the program) and the game's version, loads the game's scene for
-// a run with caravans unlocked and the giant gate open, loads DailyCaravanPlugin on a GameObject as
-// the loader does, and plays days 15 to 18: each caravan that comes is opened and its first card
-// taken.
+// argument, else a folder beside the program) and the game's version, takes the ids that name items
+// and every kingdom's pool (second and third arguments, comma-separated; repeats in the pool are
+// weight), loads the game's scene for a new run with caravans unlocked and the giant gate open,
+// loads DailyCaravanPlugin on a GameObject as the loader does, and plays days 15 to 18: each caravan
+// that comes is opened and its first card taken.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,12 +20,13 @@ Application.version = "0.8.071";
 GameScene.Load();
 GameManager.Instance.seed = 2048;
 RaceManager.Instance.race = Races.Human;
-GameDataManager.Instance.runID = "example-run";
-string[] items = { "sword", "shield", "bow", "amulet", "lantern" };
+GameDataManager.Instance.runID = Guid.NewGuid().ToString();
+string[] items = (args.Length > 1 ? args[1] : "sword,shield,bow,amulet,lantern").Split(',');
+string[] pool = (args.Length > 2 ? args[2] : "sword,sword,shield,bow,amulet,lantern,no-such-item").Split(',');
 foreach (string id in items)
     AddressablesManager.Instance.items[id] = new ItemData { id = id };
 foreach (Races race in Enum.GetValues<Races>())
-    WorldManager.Instance.caravan.pools[race] = items.Append("sword").Append("no-such-item").ToList();
+    WorldManager.Instance.caravan.pools[race] = pool.ToList();
 
 new GameObject("BepInEx_Manager").AddComponent<DailyCaravanPlugin>();
 
