@@ -16,9 +16,9 @@ public class CaravanTests : PluginTest
 {
     const string NoDaily = "[Schedule]\nFirstDay = 99\n";
     static string Kingdom => Screen.transform.Find("HeaderContainer/Header").GetComponent<TextMeshProUGUI>().text;
-    static string Save(string name)
+    string Save(string name)
     {
-        string path = Path.Combine(Path.GetTempPath(), name + Guid.NewGuid() + ".json");
+        string path = Path.Combine(Config, name + ".json");
         GameDataManager.Instance.SaveTo(path);
         return path;
     }
