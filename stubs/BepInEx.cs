@@ -85,8 +85,6 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T>
     {
-        internal string Section, Key;
-        internal ConfigDescription Description;
         public T Value { get; internal set; }
     }
 
@@ -128,7 +126,7 @@ namespace BepInEx.Configuration
             string written = value is bool flag ? (flag ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
             bound.Add((section, key, written, description.Description));
             if (missing) Save();
-            return new ConfigEntry<T> { Section = section, Key = key, Description = description, Value = value };
+            return new ConfigEntry<T> { Value = value };
         }
 
         void Save()
@@ -162,6 +160,5 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data) => Logger.Write($"[{level}: {SourceName}] {data}");
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogError(object data) => Log(LogLevel.Error, data);
     }
 }

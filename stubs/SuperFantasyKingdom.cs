@@ -65,7 +65,6 @@ namespace SuperFantasyKingdom
             GuestCaravan caravan = WorldManager.Instance.GetCaravan();
             if (caravan && caravan.CheckDay()) caravan.TriggerManually();
         }
-        public void BeginNextDay() => BeginDay(day + 1);
     }
 
     public sealed class RaceManager : Manager<RaceManager>
