@@ -118,11 +118,8 @@ public class CaravanTests : PluginTest
     [Fact]
     public void Choosing_a_card_records_it_blocks_more_choices_and_the_screen()
     {
-        Start();
-        Day(16);
-        UICardItem[] cards = Open();
-        Frame.Step();
-        string id = cards[1].name.Substring("Card ".Length);
+        UICardItem[] cards = OpenScreen();
+        string id = Id(cards[1]);
 
         cards[1].Select();
         cards[2].Select();
@@ -184,10 +181,7 @@ public class CaravanTests : PluginTest
     [Fact]
     public void Save_after_the_choice_replays_no_screen_and_no_second_item()
     {
-        Start();
-        Day(16);
-        UICardItem[] cards = Open();
-        Frame.Step();
+        UICardItem[] cards = OpenScreen();
         cards[0].Select();
         string save = Save("chosen");
 
@@ -264,7 +258,7 @@ public class CaravanTests : PluginTest
         Assert.False(DailyCaravanPlugin.TryGrantProviderReward(cards[2], () => ++grants > 0));
 
         Assert.Equal(1, grants);
-        Assert.Equal(cards[1].name.Substring("Card ".Length), Record.selected);
+        Assert.Equal(Id(cards[1]), Record.selected);
         Assert.True(Record.providerGrant);
     }
 }

@@ -60,6 +60,18 @@ public abstract class PluginTest : IDisposable
         return Screen.GetComponentsInChildren<UICardItem>();
     }
 
+    /// <summary>Starts, lets the caravan of day 16 come, opens it and lets its cards flip.</summary>
+    protected UICardItem[] OpenScreen()
+    {
+        Start();
+        Day(16);
+        UICardItem[] cards = Open();
+        Frame.Step();
+        return cards;
+    }
+
+    protected static string Id(UICardItem card) => card.name.Substring("Card ".Length);
+
     public void Dispose()
     {
         BepInEx.Logging.Logger.Logged -= Log.Add;

@@ -19,18 +19,10 @@ public class PresentationTests : PluginTest
     static CaravanCardRim Rim(UICardItem card) => card.transform.Find("Caravan Card Focus Edge").GetComponent<CaravanCardRim>();
     static GridLayoutGroup Grid => Screen.transform.Find("Panel/ScrollArea/Viewport/Selection").GetComponent<GridLayoutGroup>();
 
-    void OpenScreen()
-    {
-        Start();
-        Day(16);
-        cards = Open();
-        Frame.Step();
-    }
-
     [Fact]
     public void Cards_get_a_larger_raised_icon_and_a_rim_only_while_hovered_and_grantable()
     {
-        OpenScreen();
+        cards = OpenScreen();
         var icon = (RectTransform)cards[1].transform.Find("Icon");
         Assert.Equal(Vector3.one * 1.5f, icon.localScale);
         Assert.Equal(new Vector2(0, 24), icon.anchoredPosition);
@@ -58,7 +50,7 @@ public class PresentationTests : PluginTest
     [Fact]
     public void With_a_gamepad_only_navigation_shows_the_rim()
     {
-        OpenScreen();
+        cards = OpenScreen();
         GamepadManager.Instance.gamepadInUse = true;
 
         Events.PointerEnter(cards[2].gameObject);
@@ -73,7 +65,7 @@ public class PresentationTests : PluginTest
     [Fact]
     public void Hovering_a_card_clears_a_stale_selection_on_another_card()
     {
-        OpenScreen();
+        cards = OpenScreen();
         Assert.Equal(cards[0].gameObject, Selected);
 
         Events.PointerEnter(cards[1].gameObject);
@@ -86,7 +78,7 @@ public class PresentationTests : PluginTest
     [InlineData(true)]
     public void Gamepad_focus_comes_back_after_restore_unless_the_screen_was_initialised(bool initialised)
     {
-        OpenScreen();
+        cards = OpenScreen();
         GamepadManager.Instance.gamepadInUse = true;
         GamepadManager.Instance.SetGameObjectToSelect(cards[1].gameObject, true);
         OverlayManager.Instance.Minimize();
@@ -94,7 +86,7 @@ public class PresentationTests : PluginTest
         if (initialised)
         {
             Screen.Init(Traverse.Create(Screen).Field<Action<int, ResourceAmount[]>>("m_Callback").Value, "again");
-            foreach (UICardItem card in cards) Screen.AddItem(card.name.Substring("Card ".Length));
+            foreach (UICardItem card in cards) Screen.AddItem(Id(card));
         }
         Frame.Step();
         Assert.Null(Selected);
@@ -108,7 +100,7 @@ public class PresentationTests : PluginTest
     [Fact]
     public void Keyword_panel_is_lifted_clear_of_the_cards_when_it_fits_else_the_grid_is_padded()
     {
-        OpenScreen();
+        cards = OpenScreen();
         var panel = (RectTransform)cards[1].transform.Find("Keywords");
 
         cards[1].DisplayKeywords();
