@@ -5,7 +5,6 @@
 // loads DailyCaravanPlugin on a GameObject as the loader does, and plays days 15 to 18: each caravan
 // that comes is opened and its first card taken.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
