@@ -3,7 +3,7 @@
 // and every kingdom's pool (second and third arguments, comma-separated; repeats in the pool are
 // weight), loads the game's scene for a new run with caravans unlocked and the giant gate open,
 // loads DailyCaravanPlugin on a GameObject as the loader does, and plays days 15 to 18: each caravan
-// that comes is opened and its first card taken.
+// that comes is opened and its first card taken, or left with Cancel when it offers none.
 using System;
 using System.IO;
 using System.Linq;
@@ -45,5 +45,6 @@ for (int day = 15; day <= 18; day++)
     UICardItem[] cards = screen.GetComponentsInChildren<UICardItem>();
     string kingdom = screen.transform.Find("HeaderContainer/Header").GetComponent<TextMeshProUGUI>().text;
     Console.WriteLine($"Day {day}: caravan from {kingdom} offers {string.Join(", ", cards.Select(card => card.name.Substring("Card ".Length)))}");
-    cards[0].Select();
+    if (cards.Length > 0) cards[0].Select();
+    else caravan.Cancel();
 }
