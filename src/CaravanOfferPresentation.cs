@@ -89,13 +89,13 @@ internal static partial class CaravanOfferPresentation
                 GamepadManager.Instance.IsGamepadInUse() ||
                 !CaravanPatches.CanGrant(__instance, out _))
             return;
-            // A registered card in the same screen may hold the selection while no selection
+            // Another registered card in the same screen may hold the selection while no selection
             // change is under way. Clearing that selection leaves only the hovered card focused.
             EventSystem systems = EventSystem.current;
             GameObject selected = systems?.currentSelectedGameObject;
             UICardItem owner = selected
                 ? selected.GetComponentInParent<UICardItem>() : null;
-            if (!owner || !Cards.TryGetValue(owner, out card) ||
+            if (!owner || owner == __instance || !Cards.TryGetValue(owner, out card) ||
                 systems.alreadySelecting ||
                 owner.GetComponentInParent<UIOverlayMerchant>() !=
                 __instance.GetComponentInParent<UIOverlayMerchant>())
