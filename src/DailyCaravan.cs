@@ -19,7 +19,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using SuperFantasyKingdom;
 using SuperFantasyKingdom.Spawner;

@@ -9,13 +9,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using SuperFantasyKingdom;
-using UnityEngine;
-using Logger = BepInEx.Logging.Logger;
-using Object = UnityEngine.Object;
 
 namespace DailyCaravan
 {

@@ -4,13 +4,10 @@
  * clamped choice count. The filter stores the number of distinct resolvable ids in a new local,
  * and the clamp reads that local. The IL is returned unchanged unless both patch points are found.
  */
-using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection.Emit;
 using HarmonyLib;
 using SuperFantasyKingdom;
-using Logger = BepInEx.Logging.Logger;
 
 namespace DailyCaravan
 {
