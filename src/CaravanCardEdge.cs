@@ -8,6 +8,7 @@
  * won't fit, CaravanCardSpacing pads the card grid instead.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection.Emit;
 using HarmonyLib;
@@ -259,10 +260,8 @@ internal static class CaravanFaithBonus
     /// therefore receives the spawner and Spawn's arguments already on the stack, followed by the
     /// GuestCaravan.
     /// </summary>
-    private static System.Collections.Generic.IEnumerable<CodeInstruction>
-        Transpiler(
-            System.Collections.Generic.IEnumerable<CodeInstruction>
-                instructions)
+    private static IEnumerable<CodeInstruction> Transpiler(
+        IEnumerable<CodeInstruction> instructions)
     {
         var spawn = AccessTools.Method(typeof(DroppedShardSpawner), "Spawn");
         var grant = AccessTools.Method(typeof(CaravanFaithBonus), "Grant");
