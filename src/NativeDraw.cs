@@ -11,7 +11,7 @@ using SuperFantasyKingdom;
 
 namespace DailyCaravan
 {
-    // ── 1. Native draw never picks a dropped id ──
+    // ── Native draw never picks a dropped id ──
     [HarmonyPatch(typeof(GuestCaravan), nameof(GuestCaravan.Reroll))]
     static class NativeDraw
     {
@@ -21,15 +21,15 @@ namespace DailyCaravan
             var list = new List<CodeInstruction>(instructions);
             var getItems = AccessTools.Method(typeof(GuestCaravan), "GetItems");
 
-            int getters = list.FindIndex(op => op.Calls(getItems));
-            if (getters < 0) return list;
+            int itemsCall = list.FindIndex(op => op.Calls(getItems));
+            if (itemsCall < 0) return list;
 
             var chosenField = AccessTools.Field(typeof(GuestCaravan), "m_Chosen");
             var countGet = AccessTools.PropertyGetter(typeof(List<string>), nameof(List<string>.Count));
             // The search starts three instructions past GetItems, so branch - 2 never reaches back
             // before that call. The match is m_Chosen, get_Count, one instruction that pushes the
             // loop bound, and then a blt.
-            int branch = getters + 3;
+            int branch = itemsCall + 3;
             for (; branch + 1 < list.Count; branch++)
                 if (list[branch - 2].LoadsField(chosenField) &&
                     list[branch - 1].Calls(countGet) &&
@@ -43,14 +43,14 @@ namespace DailyCaravan
             var count = il.DeclareLocal(typeof(int));
             // This goes in just before the blt. It takes the bound already on the stack, adds the
             // distinct count and pushes the clamped bound. It is inserted before the GetItems
-            // patch so that the index getters still points at the right instruction.
+            // patch so that the index itemsCall still points at the right instruction.
             list.InsertRange(branch + 1, new[] {
                 new CodeInstruction(OpCodes.Ldloc, count),
                 new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(NativeDraw), nameof(ChoiceCount)))
             });
             // GetItems' result is on the stack here. Registered replaces it with the filtered list
             // and writes the distinct count through the local's address.
-            list.InsertRange(getters + 1, new[] {
+            list.InsertRange(itemsCall + 1, new[] {
                 new CodeInstruction(OpCodes.Ldloca, count),
                 new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(NativeDraw), nameof(Registered)))
             });
