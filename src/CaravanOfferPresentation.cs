@@ -17,7 +17,7 @@ using SuperFantasyKingdom.UI;
 
 namespace DailyCaravan;
 
-internal static partial class CaravanOfferPresentation
+internal static class CaravanOfferPresentation
 {
     /// <summary>
     /// Weak tables let entries disappear with their cards and screens; Cards marks which cards
@@ -83,23 +83,23 @@ internal static partial class CaravanOfferPresentation
     {
         private static void Prefix(UICardItem __instance)
         {
-        // Handles only registered, grantable cards under mouse control.
-        if (!Cards.TryGetValue(__instance, out Card card) ||
+            // Handles only registered, grantable cards under mouse control.
+            if (!Cards.TryGetValue(__instance, out _) ||
                 GamepadManager.Instance.IsGamepadInUse() ||
                 !CaravanPatches.CanGrant(__instance, out _))
-            return;
+                return;
             // Another registered card in the same screen may hold the selection while no selection
             // change is under way. Clearing that selection leaves only the hovered card focused.
-            EventSystem systems = EventSystem.current;
-            GameObject selected = systems?.currentSelectedGameObject;
+            EventSystem eventSystem = EventSystem.current;
+            GameObject selected = eventSystem?.currentSelectedGameObject;
             UICardItem owner = selected
                 ? selected.GetComponentInParent<UICardItem>() : null;
-            if (!owner || owner == __instance || !Cards.TryGetValue(owner, out card) ||
-                systems.alreadySelecting ||
+            if (!owner || owner == __instance || !Cards.TryGetValue(owner, out _) ||
+                eventSystem.alreadySelecting ||
                 owner.GetComponentInParent<UIOverlayMerchant>() !=
                 __instance.GetComponentInParent<UIOverlayMerchant>())
                 return;
-            systems.SetSelectedGameObject(null);
+            eventSystem.SetSelectedGameObject(null);
         }
     }
 
