@@ -77,7 +77,7 @@ namespace DailyCaravan
         {
             string version = Application.version;
             // A version string that does not parse also gets the warning, not just a newer one.
-            if (!Version.TryParse(version, out Version version_number) || version_number > new Version("0.8.071"))
+            if (!Version.TryParse(version, out Version versionNumber) || versionNumber > new Version("0.8.071"))
             {
                 Logger.LogWarning($"Super Fantasy Kingdom {version} is untested for this mod. Last tested on 0.8.071. If you encounter an issue while playing with this mod, report it at https://issues.example/daily-caravan");
             }
@@ -272,7 +272,7 @@ namespace DailyCaravan
             // Only the first request of the day queues an arrival; later ones still return true.
             if (!arrival.Dispatched)
             {
-                arrival.Request(Visit, invitation.HasValue ? ((int)invitation.Value) : (int?)null, origin);
+                arrival.Request(Visit, (int?)invitation, origin);
                 // Invitations are written at once; daily and booked requests wait for the launch
                 // in Update to persist.
                 if (origin == VisitOrigin.Invitation) Persist();
